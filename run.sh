@@ -12,8 +12,7 @@ if [ -n "$missing" ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing >/dev/null
 fi
 
-stand_in=stubs/SqlServer/bin/SqlServer.pid
-[ -f $stand_in ] && kill "$(cat $stand_in)" 2>/dev/null && while (exec 3<>/dev/tcp/localhost/1433) 2>/dev/null; do sleep 0.2; done
+pkill -f SqlServer.exe && while (exec 3<>/dev/tcp/localhost/1433) 2>/dev/null; do sleep 0.2; done
 
 pg_ctlcluster 15 main status >/dev/null || pg_ctlcluster 15 main start
 if [ "${1:-}" = test ] || ! runuser -u postgres -- psql -tAc "SELECT 1 FROM pg_database WHERE datname = 'cashpos'" | grep -q .; then
@@ -32,7 +31,6 @@ rabbitmqadmin -q declare binding source=myExchange destination=myQueue routing_k
 dotnet build -v q -nologo stubs/SqlServer
 mono stubs/SqlServer/bin/Debug/net48/SqlServer.exe "Host=localhost;Username=cashpos;Password=cashpos;Database=cashpos" \
   </dev/null >stubs/SqlServer/bin/SqlServer.log 2>&1 &
-echo $! > $stand_in
 until (exec 3<>/dev/tcp/localhost/1433) 2>/dev/null; do sleep 0.2; done
 
 export MONO_IOMAP=all MONO_EVENTLOG_TYPE=local:$PWD/src/bin/eventlog
