@@ -1,8 +1,8 @@
 #!/usr/bin/env bash
 # Installs what is missing and starts the service's hosts: PostgreSQL with the CashPOS database
 # (made anew for the tests, kept for the service once made), RabbitMQ with myExchange and the
-# queue myQueue bound by myMessage, and the SQL Server stand-in. Then `./run.sh test` builds and runs the tests, and `./run.sh start` builds the
-# service and starts it under mono-service.
+# queue myQueue bound by myMessage, and the SQL Server stand-in. Then `./run.sh test` builds and
+# runs the tests, and `./run.sh start` builds the service and starts it under mono-service.
 set -euo pipefail
 cd "$(dirname "$0")"
 
