@@ -34,11 +34,11 @@ namespace CashPOSMQManager
             // publishes it on a new broker connection for each change.
             myDep.OnChanged += (object sender, RecordChangedEventArgs<T> e) =>
             {                               
-                T tt = e.Entity;
+                T entity = e.Entity;
                 StringBuilder sb = new StringBuilder();
                 foreach (PropertyInfo pi in typeof(T).GetProperties())
                 {
-                    sb.AppendLine(String.Format("\n{0}: {1}", pi.Name, pi.GetValue(tt)));
+                    sb.AppendLine(String.Format("\n{0}: {1}", pi.Name, pi.GetValue(entity)));
                 }
 
                 DebugLog(typeof(T).Name + " DML operation: " + e.ChangeType + "\n" + sb.ToString(), "Debuglog.txt");
