@@ -115,13 +115,13 @@ namespace CashPOSMQManager
             {
 
                 // mq            
-                Stock_Receipt pur = e.Entity;
+                Stock_Receipt receipt = e.Entity;
                 StringBuilder sb = new StringBuilder();
                 // Every public property is written out as "name: value", in the order reflection
                 // returns them. A null value prints as empty.
                 foreach (PropertyInfo pi in typeof(Stock_Receipt).GetProperties())
                 {
-                    sb.AppendLine(  String.Format("\n{0}: {1}", pi.Name, pi.GetValue(pur))  );
+                    sb.AppendLine(  String.Format("\n{0}: {1}", pi.Name, pi.GetValue(receipt))  );
                 }
 
                 DebugLog("DML operation: " + e.ChangeType +"\n" + sb.ToString(), "Debuglog.txt");
