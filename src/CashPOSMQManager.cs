@@ -231,7 +231,7 @@ namespace CashPOSMQManager
                     writer.Close();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }

@@ -91,7 +91,7 @@ namespace CashPOSMQManager
                     writer.Close();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
